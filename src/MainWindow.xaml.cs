@@ -55,6 +55,32 @@ namespace CheckPermissions
         }
 
         /// <summary>
+        /// The size shown for a client file: the character count of its decoded text divided by
+        /// 1024 with integer division and a minimum of 1. For example, 500 characters gives 1 and
+        /// 3000 gives 2. The file is opened with FileShare.ReadWrite, so a database that the client
+        /// holds open can still be read. When the client holds it exclusively, it cannot be read,
+        /// and its byte size on disk is used instead.
+        /// </summary>
+        private static int getSizeKb(String csFile)
+        {
+            long lLength = 0;
+            try
+            {
+                using (StreamReader oReader = new StreamReader(new FileStream(csFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                {
+                    lLength = oReader.ReadToEnd().Length;
+                }
+            }
+            catch (IOException oErr)
+            {
+                String csOErr = oErr.Message;
+                lLength = new FileInfo(csFile).Length;
+            }
+
+            return lLength / 1024 < 1 ? 1 : (int)(lLength / 1024);
+        }
+
+        /// <summary>
         /// Returns a status code: -1 when the folder is empty or missing. Otherwise 0-2 mean the
         /// write test passed and 3-5 mean it failed. 2 and 4 mean at least one listed client file
         /// sits in the virtual store. 1 and 3 mean EnableLUA is above zero and none was found. 0
@@ -165,10 +191,9 @@ namespace CheckPermissions
                     csFile = csAppState + "\\.ebankAuthentication.dat";
                     if (File.Exists(csFile))
                     {
-                        // The size is the character count of the decoded text divided by 1024 with
-                        // integer division and a minimum of 1. For example, 500 characters gives 1
-                        // and 3000 gives 2. It is not the byte size on disk.
-                        String csMsg = String.Format(" - VirtualStore is turned on. Relevant file :{0} - date {1} - size {2} kb\n", csFile, File.GetLastWriteTime(csFile).ToString(), File.ReadAllText(csFile).Length / 1024 < 1 ? 1 : File.ReadAllText(csFile).Length / 1024);
+                        // getSizeKb gives the size shown: a character count, or the byte size when
+                        // the client holds the file exclusively.
+                        String csMsg = String.Format(" - VirtualStore is turned on. Relevant file :{0} - date {1} - size {2} kb\n", csFile, File.GetLastWriteTime(csFile).ToString(), getSizeKb(csFile));
                         if (bSilent == false)
                         {
                             textBox2.Text = textBox2.Text + csMsg;
@@ -181,7 +206,7 @@ namespace CheckPermissions
                     csFile = csAppState + "\\PERSONALEBANK.mdb";
                     if (File.Exists(csFile))
                     {
-                        String csMsg = String.Format(" - VirtualStore is turned on. Relevant file :{0} - date {1} - size {2} kb\n", csFile, File.GetLastWriteTime(csFile).ToString(), File.ReadAllText(csFile).Length / 1024 < 1 ? 1 : File.ReadAllText(csFile).Length / 1024);
+                        String csMsg = String.Format(" - VirtualStore is turned on. Relevant file :{0} - date {1} - size {2} kb\n", csFile, File.GetLastWriteTime(csFile).ToString(), getSizeKb(csFile));
                         if (bSilent == false)
                         {
                             textBox2.Text = textBox2.Text + csMsg;
@@ -193,7 +218,7 @@ namespace CheckPermissions
                     csFile = csAppState + "\\EIMENIK.mdb";
                     if (File.Exists(csFile))
                     {
-                        String csMsg = String.Format(" - VirtualStore is turned on. Relevant file :{0} - date {1} - size {2} kb\n", csFile, File.GetLastWriteTime(csFile).ToString(), File.ReadAllText(csFile).Length / 1024 < 1 ? 1 : File.ReadAllText(csFile).Length / 1024);
+                        String csMsg = String.Format(" - VirtualStore is turned on. Relevant file :{0} - date {1} - size {2} kb\n", csFile, File.GetLastWriteTime(csFile).ToString(), getSizeKb(csFile));
                         if (bSilent == false)
                         {
                             textBox2.Text = textBox2.Text + csMsg;
@@ -205,7 +230,7 @@ namespace CheckPermissions
                     csFile = csAppState + "\\PERSONALEBANK.accdb";
                     if (File.Exists(csFile))
                     {
-                        String csMsg = String.Format(" - VirtualStore is turned on. Relevant file :{0} - date {1} - size {2} kb\n", csFile, File.GetLastWriteTime(csFile).ToString(), File.ReadAllText(csFile).Length / 1024 < 1 ? 1 : File.ReadAllText(csFile).Length / 1024);
+                        String csMsg = String.Format(" - VirtualStore is turned on. Relevant file :{0} - date {1} - size {2} kb\n", csFile, File.GetLastWriteTime(csFile).ToString(), getSizeKb(csFile));
                         if (bSilent == false)
                         {
                             textBox2.Text = textBox2.Text + csMsg;
@@ -217,7 +242,7 @@ namespace CheckPermissions
                     csFile = csAppState + "\\EIMENIK.accdb";
                     if (File.Exists(csFile))
                     {
-                        String csMsg = String.Format(" - VirtualStore is turned on. Relevant file :{0} - date {1} - size {2} kb\n", csFile, File.GetLastWriteTime(csFile).ToString(), File.ReadAllText(csFile).Length / 1024 < 1 ? 1 : File.ReadAllText(csFile).Length / 1024);
+                        String csMsg = String.Format(" - VirtualStore is turned on. Relevant file :{0} - date {1} - size {2} kb\n", csFile, File.GetLastWriteTime(csFile).ToString(), getSizeKb(csFile));
                         if (bSilent == false)
                         {
                             textBox2.Text = textBox2.Text + csMsg;
@@ -228,7 +253,7 @@ namespace CheckPermissions
                     csFile = csAppState + "\\issuerRendalorEBank.dat";
                     if (File.Exists(csFile))
                     {
-                        String csMsg = String.Format(" - VirtualStore is turned on. Relevant file :{0} - date {1} - size {2} kb\n", csFile, File.GetLastWriteTime(csFile).ToString(), File.ReadAllText(csFile).Length / 1024 < 1 ? 1 : File.ReadAllText(csFile).Length / 1024);
+                        String csMsg = String.Format(" - VirtualStore is turned on. Relevant file :{0} - date {1} - size {2} kb\n", csFile, File.GetLastWriteTime(csFile).ToString(), getSizeKb(csFile));
                         if (bSilent == false)
                         {
                             textBox2.Text = textBox2.Text + csMsg;
@@ -240,7 +265,7 @@ namespace CheckPermissions
                     csFile = csAppState + "\\sifranti\\sifrant_trzisc.dat";
                     if (File.Exists(csFile))
                     {
-                        String csMsg = String.Format(" - VirtualStore is turned on. Relevant file :{0} - date {1} - size {2} kb\n", csFile, File.GetLastWriteTime(csFile).ToString(), File.ReadAllText(csFile).Length / 1024 < 1 ? 1 : File.ReadAllText(csFile).Length / 1024);
+                        String csMsg = String.Format(" - VirtualStore is turned on. Relevant file :{0} - date {1} - size {2} kb\n", csFile, File.GetLastWriteTime(csFile).ToString(), getSizeKb(csFile));
 
                         if (bSilent == false)
                         {
@@ -285,7 +310,17 @@ namespace CheckPermissions
                     // the token lists at least one group.
                     for (int iGroup = 0; iGroup < oCurrent.Groups.Count; iGroup++)
                     {
-                        String csGroupName = new SecurityIdentifier(oCurrent.Groups[iGroup].ToString()).Translate(typeof(System.Security.Principal.NTAccount)).ToString();                        
+                        // A group SID that has no account name, such as a logon session, keeps its
+                        // SID string, the form GetAccessRules gives an ACE it cannot translate.
+                        String csGroupName = oCurrent.Groups[iGroup].ToString();
+                        try
+                        {
+                            csGroupName = new SecurityIdentifier(csGroupName).Translate(typeof(System.Security.Principal.NTAccount)).ToString();
+                        }
+                        catch (IdentityNotMappedException oErr)
+                        {
+                            String csOErr = oErr.Message;
+                        }
 
                         if (csGroupName == aceSid.ToString() || csUserName == aceSid.ToString())
                         {
