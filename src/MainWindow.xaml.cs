@@ -310,8 +310,8 @@ namespace CheckPermissions
                     // the token lists at least one group.
                     for (int iGroup = 0; iGroup < oCurrent.Groups.Count; iGroup++)
                     {
-                        // A group SID that has no account name, such as a logon session, keeps its
-                        // SID string, the form GetAccessRules gives an ACE it cannot translate.
+                        // A group SID that has no account name keeps its SID string, the form
+                        // GetAccessRules gives an ACE it cannot translate.
                         String csGroupName = oCurrent.Groups[iGroup].ToString();
                         try
                         {
