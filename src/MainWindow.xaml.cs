@@ -50,7 +50,7 @@ namespace CheckPermissions
         private void button1_Click(object sender, RoutedEventArgs e)
         {
             textBox2.Text = "";
-            int iResult = checkPer(Directory.GetCurrentDirectory(), false);
+            checkPer(Directory.GetCurrentDirectory(), false);
             
         }
 
@@ -333,7 +333,6 @@ namespace CheckPermissions
                     {
                         if (rule.AccessControlType == AccessControlType.Allow)
                         {
-                            DirectorySecurity csFSR = Directory.GetAccessControl(csFolder);
                             bWritePermission = true;
                         }
                         else if (rule.AccessControlType == AccessControlType.Deny)
