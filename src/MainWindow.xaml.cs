@@ -88,7 +88,7 @@ namespace CheckPermissions
         /// </summary>
         private int checkPer(String csFolder, bool bSilent)
         {
-            String csAppState = "";
+            String csVirtualFolder = "";
 
             // This check comes first, so a missing folder returns -1 before any identity, registry
             // or ACL work.
@@ -171,11 +171,11 @@ namespace CheckPermissions
                 // virtual store path. For example, "C:\Program Files\App" becomes
                 // "%LocalAppData%\VirtualStore\Program Files\App". Without a backslash, IndexOf
                 // gives -1, so the whole string is kept.
-                csAppState = csFolder.Substring(csFolder.IndexOf('\\') + 1);
-                csAppState = csVirtualStorePath + "\\VirtualStore\\" + csAppState;
+                csVirtualFolder = csFolder.Substring(csFolder.IndexOf('\\') + 1);
+                csVirtualFolder = csVirtualStorePath + "\\VirtualStore\\" + csVirtualFolder;
 
                 //Check if virtual folder exists first
-                if (Directory.Exists(csAppState))
+                if (Directory.Exists(csVirtualFolder))
                 {
                     String csFile = "";
 
@@ -188,7 +188,7 @@ namespace CheckPermissions
                     // issuerRendalorEBank.dat
                     // \sifranti\sifrant_trzisc.dat
 
-                    csFile = csAppState + "\\.ebankAuthentication.dat";
+                    csFile = csVirtualFolder + "\\.ebankAuthentication.dat";
                     if (File.Exists(csFile))
                     {
                         // getSizeKb gives the size shown: a character count, or the byte size when
@@ -203,7 +203,7 @@ namespace CheckPermissions
                         iRelevantFilesFound++;
                     }
 
-                    csFile = csAppState + "\\PERSONALEBANK.mdb";
+                    csFile = csVirtualFolder + "\\PERSONALEBANK.mdb";
                     if (File.Exists(csFile))
                     {
                         String csMsg = String.Format(" - VirtualStore is turned on. Relevant file :{0} - date {1} - size {2} kb\n", csFile, File.GetLastWriteTime(csFile).ToString(), getSizeKb(csFile));
@@ -215,19 +215,7 @@ namespace CheckPermissions
                         iRelevantFilesFound++;
                     }
 
-                    csFile = csAppState + "\\EIMENIK.mdb";
-                    if (File.Exists(csFile))
-                    {
-                        String csMsg = String.Format(" - VirtualStore is turned on. Relevant file :{0} - date {1} - size {2} kb\n", csFile, File.GetLastWriteTime(csFile).ToString(), getSizeKb(csFile));
-                        if (bSilent == false)
-                        {
-                            textBox2.Text = textBox2.Text + csMsg;
-                        }
-                        
-                        iRelevantFilesFound++;
-                    }
-
-                    csFile = csAppState + "\\PERSONALEBANK.accdb";
+                    csFile = csVirtualFolder + "\\EIMENIK.mdb";
                     if (File.Exists(csFile))
                     {
                         String csMsg = String.Format(" - VirtualStore is turned on. Relevant file :{0} - date {1} - size {2} kb\n", csFile, File.GetLastWriteTime(csFile).ToString(), getSizeKb(csFile));
@@ -239,18 +227,7 @@ namespace CheckPermissions
                         iRelevantFilesFound++;
                     }
 
-                    csFile = csAppState + "\\EIMENIK.accdb";
-                    if (File.Exists(csFile))
-                    {
-                        String csMsg = String.Format(" - VirtualStore is turned on. Relevant file :{0} - date {1} - size {2} kb\n", csFile, File.GetLastWriteTime(csFile).ToString(), getSizeKb(csFile));
-                        if (bSilent == false)
-                        {
-                            textBox2.Text = textBox2.Text + csMsg;
-                        }
-                        iRelevantFilesFound++;
-                    }
-
-                    csFile = csAppState + "\\issuerRendalorEBank.dat";
+                    csFile = csVirtualFolder + "\\PERSONALEBANK.accdb";
                     if (File.Exists(csFile))
                     {
                         String csMsg = String.Format(" - VirtualStore is turned on. Relevant file :{0} - date {1} - size {2} kb\n", csFile, File.GetLastWriteTime(csFile).ToString(), getSizeKb(csFile));
@@ -262,7 +239,30 @@ namespace CheckPermissions
                         iRelevantFilesFound++;
                     }
 
-                    csFile = csAppState + "\\sifranti\\sifrant_trzisc.dat";
+                    csFile = csVirtualFolder + "\\EIMENIK.accdb";
+                    if (File.Exists(csFile))
+                    {
+                        String csMsg = String.Format(" - VirtualStore is turned on. Relevant file :{0} - date {1} - size {2} kb\n", csFile, File.GetLastWriteTime(csFile).ToString(), getSizeKb(csFile));
+                        if (bSilent == false)
+                        {
+                            textBox2.Text = textBox2.Text + csMsg;
+                        }
+                        iRelevantFilesFound++;
+                    }
+
+                    csFile = csVirtualFolder + "\\issuerRendalorEBank.dat";
+                    if (File.Exists(csFile))
+                    {
+                        String csMsg = String.Format(" - VirtualStore is turned on. Relevant file :{0} - date {1} - size {2} kb\n", csFile, File.GetLastWriteTime(csFile).ToString(), getSizeKb(csFile));
+                        if (bSilent == false)
+                        {
+                            textBox2.Text = textBox2.Text + csMsg;
+                        }
+                        
+                        iRelevantFilesFound++;
+                    }
+
+                    csFile = csVirtualFolder + "\\sifranti\\sifrant_trzisc.dat";
                     if (File.Exists(csFile))
                     {
                         String csMsg = String.Format(" - VirtualStore is turned on. Relevant file :{0} - date {1} - size {2} kb\n", csFile, File.GetLastWriteTime(csFile).ToString(), getSizeKb(csFile));
